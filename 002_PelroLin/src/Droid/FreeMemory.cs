@@ -1,0 +1,17 @@
+using Android.App;
+
+namespace PelroLin.Droid
+{
+    public class FreeMemory : IFreeMemory
+    {
+        public long GetFreeMemory()
+        {
+            ActivityManager.MemoryInfo mi = new ActivityManager.MemoryInfo();
+            ActivityManager activityManager = (ActivityManager)Xamarin.Forms.Forms.Context.GetSystemService(global::Android.Content.Context.ActivityService);
+            activityManager.GetMemoryInfo(mi);
+            // AvailMem is in bytes; dividing by 1048576 gives whole MiB, truncated (1572864000
+            // gives 1500).
+            return (((long)mi.AvailMem) / 1048576L);
+        }
+    }
+}
