@@ -28,6 +28,10 @@ namespace PelroLin
 
 		public static string _selectedLangId = "B";
 
+		// The court's services URL; the PELROLIN_API_URL environment variable points the app at another server.
+		public static string _sApiUrl = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PELROLIN_API_URL"))
+			? "https://api.courts.example/services/api/" : Environment.GetEnvironmentVariable("PELROLIN_API_URL");
+
 		public class structJsonData
 		{
 			public string json_new { get; set; }

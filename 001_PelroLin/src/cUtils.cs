@@ -30,7 +30,7 @@ namespace PelroLin
 		JObject _jsonCase;
 		HttpClient _client;
 
-		string _sBaseUrl = "https://api.court-portal.example/services/api/";
+		string _sBaseUrl = _sApiUrl;
 		public List<requestData> _lstCasesToUpdate = new List<requestData>();
 		public List<requestData> _lstCasesToFilter = new List<requestData>();
 		public List<requestData> _lstCasesToUpdateFiltered = new List<requestData>();
@@ -1255,6 +1255,39 @@ namespace PelroLin
 				pJson = "{}";
 
 			_jsonCase = JObject.Parse(pJson);
+		}
+
+		// Rows of one section of the case JSON set by setJsonString; with the hearings' index (2) only the first ten
+		// hearings are returned, followed by the section's last ("Prikaži sve") row when there are more.
+		public List<strucSectionData> getCaseSectionValues(string sSection, int nSectionIdx = -1)
+		{
+			List<strucSectionData> lRet = new List<strucSectionData>();
+			if (_jsonCase == null || !(_jsonCase[sSection] is JArray arrSection) || arrSection.Count == 0)
+				return lRet;
+
+			foreach (JToken row in arrSection[0])
+			{
+				lRet.Add(new strucSectionData
+				{
+					key = (string)row["p"] ?? "",
+					title = (string)row["t"] ?? "",
+					value = (string)row["v"] ?? "",
+					id = (string)row["id"] ?? ""
+				});
+			}
+
+			if (nSectionIdx == 2 && lRet.Count > 0 && lRet[lRet.Count - 1].key.Length == 0)
+			{
+				strucSectionData showAll = lRet[lRet.Count - 1];
+				lRet.RemoveAt(lRet.Count - 1);
+				if (lRet.Count > 10)
+				{
+					lRet.RemoveRange(10, lRet.Count - 10);
+					lRet.Add(showAll);
+				}
+			}
+
+			return lRet;
 		}
 
 

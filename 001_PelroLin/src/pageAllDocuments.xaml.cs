@@ -166,7 +166,7 @@ namespace PelroLin
             string sParams = string.Format("Username: {0}", sUname);
             if (sUname.Length == 0)
                 sParams = "wacc only";
-            string sUrl = "https://api.courts.example/services/api/";
+            string sUrl = cConstants._sApiUrl;
             string BaseUri = string.Format("{0}oInsertMobiLog", sUrl);
             //
             using (_client = new HttpClient())
@@ -206,7 +206,7 @@ namespace PelroLin
         /// <returns></returns>
         public async Task<string> httpAllDocs(cConstants.requestData par)
         {
-            string sUrl = "https://api.courts.example/services/api/";
+            string sUrl = cConstants._sApiUrl;
             string BaseUri = string.Format("{0}oGetAllDocuments_V2", sUrl);
             // The service expects "Sc" where the app stores "C"; every other language id is sent
             // unchanged.

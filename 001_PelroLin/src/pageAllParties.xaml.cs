@@ -106,7 +106,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> httpAllParties(cConstants.requestData par)
         {
-            string sUrl = "https://api.courts.example/services/api/";
+            string sUrl = cConstants._sApiUrl;
             string BaseUri = string.Format("{0}oGetAllParties_V2", sUrl);
 		// The service expects "Sc" where the app stores "C"; every other language id is sent
 		// unchanged.
@@ -261,7 +261,7 @@ namespace PelroLin
             // With no account username, only "wacc only" is reported.
             if (sUname.Length == 0)
                 sParams = "wacc only";
-            string sUrl = "https://api.courts.example/services/api/";
+            string sUrl = cConstants._sApiUrl;
             string BaseUri = string.Format("{0}oInsertMobiLog", sUrl);
             //
             using (_client = new HttpClient())

@@ -751,7 +751,7 @@ namespace PelroLin {
         DateTime _updateDateTimeStart = DateTime.Now;
         public async Task<string> httpCase(cConstants.requestData par) {
 
-            string apiURL = "https://api.court-cases.example/services/api/";
+            string apiURL = cConstants._sApiUrl;
             string sUrl = string.Format("{0}oGetCaseData_V2",apiURL);
 
             _updateDateTimeStart = DateTime.Now;
@@ -868,7 +868,7 @@ namespace PelroLin {
                 sParams = "wacc only";
             }
 
-            string apiURL = "https://api.court-cases.example/services/api/";
+            string apiURL = cConstants._sApiUrl;
             string sUrl = $"{apiURL}oInsertMobiLog";
             using (_client = new HttpClient())
             {

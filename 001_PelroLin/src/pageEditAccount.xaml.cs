@@ -368,7 +368,7 @@ namespace PelroLin
 
 		public async Task<string> accVerification (string user, string pass)
 		{
-			string sUrl = "https://api.court-records.example/services/api/";
+			string sUrl = cConstants._sApiUrl;
 			string sUrlPart = string.Format("{0}oGetAccountCases", sUrl);
 
 			using (client = new HttpClient())

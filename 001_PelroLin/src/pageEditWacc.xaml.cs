@@ -164,7 +164,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> waccValidation_V3(string sCcn, string sWacc)
         {
-            string apiOpinion = "https://api.courtcases.example/services/api/";
+            string apiOpinion = cConstants._sApiUrl;
             string fleURLvalidate = $"{apiOpinion}oValidateWacc_V3";
 
             // Assigning inside the using disposes the client when the call chain returns, and
@@ -241,7 +241,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> waccDecode(string sCcn,string sWacc)
         {
-            string apiOpinion = "https://api.courtcases.example/services/api/";
+            string apiOpinion = cConstants._sApiUrl;
             string fleURLvalidate = $"{apiOpinion}oWaccDecode";
             using (clientValidate = new HttpClient())
             {
@@ -306,7 +306,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> httpCasePhase2Ccn(string pPrtId, string caseId, string casePhase, string sCcn)
         {
-            string apiService = "https://api.courtcases.example/services/api/";
+            string apiService = cConstants._sApiUrl;
             string fleURLvalidate = $"{apiService}oCaseToCcn";
             using (clientValidate = new HttpClient())
             {

@@ -564,7 +564,7 @@ namespace PelroLin
                 return "";
             }
 
-            string URL1 = "https://api.courts.example/services/api/"; // Nove metode, ispravni tipovi u pozivu
+            string URL1 = cConstants._sApiUrl; // Nove metode, ispravni tipovi u pozivu
 
             string api = string.Format("{0}oCaseUpdateFilter", URL1);
             string user = _mUtils.getAccUsername();
@@ -694,7 +694,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> httpCase(cConstants.requestData par)
         {
-            string URL1 = "https://api.courts.example/services/api/";
+            string URL1 = cConstants._sApiUrl;
 
             string api = string.Format("{0}oGetCaseData_V2", URL1);
             // Android uses its own version of the endpoint, named with an "A" suffix.
@@ -887,7 +887,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> accVerification(string user, string pass)
         {
-            string URL1 = "https://api.courts.example/services/api/"; // Nove metode, ispravni tipovi u pozivu
+            string URL1 = cConstants._sApiUrl; // Nove metode, ispravni tipovi u pozivu
 
             string api = string.Format("{0}oGetAccountCases", URL1);
             using (_client = new System.Net.Http.HttpClient())
@@ -995,7 +995,7 @@ namespace PelroLin
 
             
 
-            string URL1 = "https://api.courts.example/services/api/"; 
+            string URL1 = cConstants._sApiUrl; 
 
             string api = string.Format("{0}oInsertMobiLog", URL1);
             using (_client = new System.Net.Http.HttpClient())
@@ -1039,7 +1039,7 @@ namespace PelroLin
         /// </summary>
         public async Task<string> httGetNewLang()
         {
-            string URL1 = "https://api.courts.example/services/api/"; 
+            string URL1 = cConstants._sApiUrl; 
 
             string api = string.Format("{0}oGetLangPack", URL1);
             using (_client = new System.Net.Http.HttpClient())

@@ -45,7 +45,6 @@ namespace PelroLin
 		public string Name { get; set; }
 	}
 
-	[XamlFilePath("pageSettings.xaml")]
 	public partial class pageSettings : ContentPage
 	{
 		cUtils _mUtils = new cUtils ();
@@ -304,7 +303,7 @@ namespace PelroLin
 		HttpClient _client;
 		public async System.Threading.Tasks.Task<string> httGetNewLang()
 		{
-			string _url = "https://api.courts.example/services/api/";
+			string _url = cConstants._sApiUrl;
 			string uri = string.Format("{0}oGetLangPack", _url);
 			using (_client = new HttpClient ()) {
 				var sNewLang = _selectedLangId;

@@ -1,5 +1,7 @@
 using PelroLin.Persistence;
 using Xamarin.Forms;
+using PelroLin.Droid;
+[assembly: Dependency(typeof(AppVersion))]
 
 namespace PelroLin.Droid
 {

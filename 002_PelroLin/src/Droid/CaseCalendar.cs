@@ -9,6 +9,8 @@ using Java.Util;
 using AppTimeZone = Java.Util.TimeZone;
 
 using Application = Android.App.Application;
+using PelroLin.Droid;
+[assembly: Dependency(typeof(CaseCalendar))]
 
 
 namespace PelroLin.Droid

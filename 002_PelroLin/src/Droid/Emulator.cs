@@ -1,4 +1,7 @@
 using Android.OS;
+using Xamarin.Forms;
+using PelroLin.Droid;
+[assembly: Dependency(typeof(Emulator))]
 
 namespace PelroLin.Droid
 {

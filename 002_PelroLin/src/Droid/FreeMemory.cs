@@ -1,4 +1,7 @@
 using Android.App;
+using Xamarin.Forms;
+using PelroLin.Droid;
+[assembly: Dependency(typeof(FreeMemory))]
 
 namespace PelroLin.Droid
 {

@@ -1,3 +1,6 @@
+using Xamarin.Forms;
+using PelroLin.Persistence;
+[assembly: Dependency(typeof(Orientation))]
 namespace PelroLin.Persistence
 {
 	public class Orientation : IOrientation

@@ -8,6 +8,8 @@ using PelroLin.Droid.Effects;
 using PelroLin;
 using Java.Util;
 using Android.Appwidget;
+[assembly: ResolutionGroupName("Effects")]
+[assembly: ExportEffect(typeof(PelroLin.Droid.Effects.ClearEntryEffect), "ClearEntryEffect")]
 
 namespace PelroLin.Droid.Effects
 {

@@ -9,7 +9,6 @@ using PelroLin.Droid.Renders;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(NavigationPage), typeof(AppNavPageRenderer))]
 namespace PelroLin.Droid.Renders
 {
     public class AppNavPageRenderer : PageRenderer
