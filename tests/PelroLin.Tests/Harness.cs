@@ -129,9 +129,11 @@ namespace PelroLin.Tests
         // Licence accepted; the menu is shown.
         public string Accept() => Do("tap PRIHVATAM");
 
-        public void Restart()
+        // Quits the app, lets the test change the phone's files while it is off, and starts it again.
+        public void Restart(Action whileOff = null)
         {
             Quit();
+            whileOff?.Invoke();
             Start();
         }
 

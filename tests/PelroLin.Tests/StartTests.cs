@@ -24,7 +24,7 @@ namespace PelroLin.Tests
         }
 
         [Fact]
-        public void SecondLineIsStoredAndSurvivesARestart()
+        public void SecondLineIsStoredAndShownUnderEachCase()
         {
             using var court = new Court();
             using var phone = new Phone(court);
@@ -34,6 +34,16 @@ namespace PelroLin.Tests
             phone.Restart();
             string settings = phone.Do("tap POSTAVKE");
             Assert.Contains("PICKER pickCaseList2ndLine = \"BROJ PREDMETA I SUD\"", settings);
+
+            phone.Do("row DODAJTE NOVI KORISNIČKI RAČUN");
+            phone.Do("type entryUser demo");
+            phone.Do("type entryPass demo123");
+            phone.Do("tap bttnAdd");
+            phone.Do("answer OK");
+            phone.Do("back");
+            Assert.Contains("  - 65 0 P 012345 21 P | Sud: Općinski sud u Sarajevu", phone.Do("tap AŽURIRAJ SVE"));
+            phone.Do("back");
+            Assert.Contains("| 65 0 P 012345 21 P | Sud: Općinski sud u Sarajevu | Pripremno ročište", phone.Do("tap PRIKAŽI RADNJE"));
         }
     }
 }
