@@ -6,8 +6,8 @@ using Xunit;
 
 namespace PelroLin.Tests
 {
-    // The jobs that talk to the court: set-up, language, account, single cases, updates, the case list and case page,
-    // the "show all" pages and the upcoming hearings (JOBS 2, 3, 5-15, 18, 22).
+    // The jobs that talk to the court: set-up, language, second line, account, single cases, updates, the case list and case page,
+    // the "show all" pages and the upcoming hearings (JOBS 2-15, 18, 22).
     public class CourtJobsTests
     {
         const string Sarajevo = "65 0 P 012345 21 P";
@@ -75,6 +75,23 @@ namespace PelroLin.Tests
                 db.Execute("update SystemVar set value = ? where name = ?", "2.9.0.29", "AppVer");
             });
             Assert.Contains("p_action=update 2.9.0.29->3.0.0.30", court.Log);
+        }
+
+        [Fact]
+        public void SecondLineIsStoredAndShownUnderEachCase()
+        {
+            using var court = new Court();
+            using var phone = new Phone(court);
+            phone.Accept();
+            phone.Do("tap POSTAVKE");
+            phone.Do("pick pickCaseList2ndLine BROJ PREDMETA I SUD");
+            phone.Restart();
+            AddAccount(phone, "demo", "demo123");
+            Assert.Contains("PICKER pickCaseList2ndLine = \"BROJ PREDMETA I SUD\"", phone.Do("answer OK"));
+            phone.Do("back");
+            Assert.Contains("  - " + Sarajevo + " | Sud: Općinski sud u Sarajevu", phone.Do("tap AŽURIRAJ SVE"));
+            phone.Do("back");
+            Assert.Contains("| " + Sarajevo + " | Sud: Općinski sud u Sarajevu | Pripremno ročište", phone.Do("tap PRIKAŽI RADNJE"));
         }
 
         [Fact]
