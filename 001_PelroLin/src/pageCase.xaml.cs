@@ -287,7 +287,7 @@ namespace PelroLin {
                         string sTitle = await _mUtils.getCaseSecLineFromDB(_ccn, "SUD");
                         // A return value of 1 from the calendar service is logged as "no calendar
                         // available".
-                        if (DependencyService.Get<ICaseCalendar>().InsertNewCalData(_ccn, selectedItem.Title, dtEvent, sTitle, sEventExtId) == 1) {
+                        if (DependencyService.Get<ICaseCalendar>().InsertNewCalData(_ccn, selectedItem.formatedTxt.ToString(), dtEvent, sTitle, sEventExtId) == 1) {
                             await _mUtils.insert2MobiErr("pageCase.Handle_Tapped(calendar)", "nema kalendara", "");
                         }
                     }

@@ -63,7 +63,7 @@ namespace PelroLin.Tests
             using var phone = new Phone(court);
             string menu = phone.Accept();
             Assert.Contains("[PRIKAŽI PREDMETE] (disabled)", menu);
-            Assert.Contains("LOG p_action=install", court.Log);
+            court.Expect("LOG p_action=install");
 
             phone.Restart();
             Assert.Equal(1, Count(court.Log, "p_action=install"));
@@ -74,7 +74,7 @@ namespace PelroLin.Tests
                 using var db = new SQLite.SQLiteConnection(Path.Combine(phone.Folder, "private", "VSTVSQLite.db3"));
                 db.Execute("update SystemVar set value = ? where name = ?", "2.9.0.29", "AppVer");
             });
-            Assert.Contains("p_action=update 2.9.0.29->3.0.0.30", court.Log);
+            court.Expect("p_action=update 2.9.0.29->3.0.0.30");
         }
 
         [Fact]
@@ -158,8 +158,8 @@ namespace PelroLin.Tests
             Assert.Contains("Istekao uvid:", check);
             Assert.Contains(Mostar, check.Substring(check.IndexOf("Istekao uvid:")));
             phone.Do("answer Ažuriraj nove");
-            Assert.Contains("LOG p_action=Update filtered", court.Log);
-            Assert.Contains("Status: [ UF: 1, ]", court.Log);
+            court.Expect("LOG p_action=Update filtered");
+            court.Expect("Status: [ UF: 1, ]");
         }
 
         [Fact]
@@ -221,7 +221,7 @@ namespace PelroLin.Tests
             using var phone = WithAccount(court);
             string list = phone.Do("tap AŽURIRAJ SVE");
             Assert.Contains("(pageCasesList)", list);
-            Assert.Contains("Cases: 3/3 # Status: [ RE4: 1,  UF: 2, ]", court.Log);
+            court.Expect("Cases: 3/3 # Status: [ RE4: 1,  UF: 2, ]");
             Assert.Contains("Obrada predmeta 3 / 3", phone.Do("back"));
 
             EditData(court, data =>
@@ -231,7 +231,7 @@ namespace PelroLin.Tests
                 changed["json"]["stranke"][0][1]["v"] = "Novi tuženi d.o.o.";
             });
             list = phone.Do("tap AŽURIRAJ SVE");
-            Assert.Contains("Status: [ RE4: 1,  UC: 1, ]", court.Log);
+            court.Expect("Status: [ RE4: 1,  UC: 1, ]");
             Assert.Contains("LIST listView\n  - " + Mostar + " | {iconMoreRed.png}", list);
 
             string casePage = phone.Do("row " + Mostar);
@@ -332,9 +332,9 @@ namespace PelroLin.Tests
             string hearings = phone.Do("row PRIKAŽI SVE RADNJE");
             Assert.Contains("=== RADNJE", hearings);
             Assert.Contains("  - 10.10.2030 09:00: Objava presude", hearings);
-            Assert.Contains("p_action=show all parties", court.Log);
-            Assert.Contains("p_action=show all documents", court.Log);
-            Assert.Contains("p_action=show all events", court.Log);
+            court.Expect("p_action=show all parties");
+            court.Expect("p_action=show all documents");
+            court.Expect("p_action=show all events");
         }
 
         [Fact]

@@ -72,6 +72,14 @@ namespace PelroLin.Tests
 
         public string Log => string.Join("\n", Lines.ToArray());
 
+        // The court's lines come through a pipe: waits up to five seconds for one that holds the text.
+        public void Expect(string text)
+        {
+            for (int i = 0; i < 50 && !Log.Contains(text); i++)
+                Thread.Sleep(100);
+            Xunit.Assert.Contains(text, Log);
+        }
+
         // Changes the data file; the stand-in reads it on each request.
         public void Edit(Func<string, string> change) => File.WriteAllText(DataFile, change(File.ReadAllText(DataFile)));
 
