@@ -122,6 +122,8 @@ namespace PelroLin.Tests
                 if (!_lines.TryTake(out string line, TimeSpan.FromSeconds(90)))
                     throw new Exception("the phone printed no screen:\n" + sb);
                 sb.AppendLine(line);
+                if (line.StartsWith("EXCEPTION "))
+                    throw new Exception("the app threw:\n" + sb);
                 if (line == "---")
                     return sb.ToString();
             }

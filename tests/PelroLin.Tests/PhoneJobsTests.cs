@@ -193,6 +193,18 @@ namespace PelroLin.Tests
         }
 
         [Fact]
+        public void LanguageChangeWithSubscribedCasesAsksToUpdateThem()
+        {
+            using var court = new Court();
+            using var phone = Ready(court);
+            Subscribe(phone, court);
+            phone.Do("back");
+            phone.Do("tap POSTAVKE");
+            Assert.Contains("ALERT Promjena jezika: Da bi obavijesti o promjenama u predmetima bile na novoizabranom jeziku, morate ažurirati te predmete.",
+                phone.Do("pick pickLanguage HRVATSKI"));
+        }
+
+        [Fact]
         public void Job23_ClearingTheSearchBoxRestoresTheList()
         {
             using var court = new Court();
