@@ -16,15 +16,6 @@ namespace PelroLin.Tests
         const string Single = "51 0 K 045678 23 K";
         const string SingleCode = "AB12CD34EF56GH78JK90";
 
-        static string AddAccount(Phone phone, string user, string pass)
-        {
-            phone.Do("tap cmdPostavke");
-            phone.Do("row DODAJTE NOVI KORISNIČKI RAČUN");
-            phone.Do("type entryUser " + user);
-            phone.Do("type entryPass " + pass);
-            return phone.Do("tap bttnAdd");
-        }
-
         static string AddSingle(Phone phone, string ccn, string code, string desc = "")
         {
             phone.Do("row DODAJTE NOVI SUDSKI PREDMET");
@@ -39,7 +30,7 @@ namespace PelroLin.Tests
         {
             var phone = new Phone(court);
             phone.Accept();
-            AddAccount(phone, "demo", "demo123");
+            phone.AddAccount("demo", "demo123");
             phone.Do("answer OK");
             phone.Do("back");
             return phone;
@@ -86,7 +77,7 @@ namespace PelroLin.Tests
             phone.Do("tap POSTAVKE");
             phone.Do("pick pickCaseList2ndLine BROJ PREDMETA I SUD");
             phone.Restart();
-            AddAccount(phone, "demo", "demo123");
+            phone.AddAccount("demo", "demo123");
             Assert.Contains("PICKER pickCaseList2ndLine = \"BROJ PREDMETA I SUD\"", phone.Do("answer OK"));
             phone.Do("back");
             Assert.Contains("  - " + Sarajevo + " | Sud: Općinski sud u Sarajevu", phone.Do("tap AŽURIRAJ SVE"));
@@ -126,7 +117,7 @@ namespace PelroLin.Tests
             using var court = new Court();
             using var phone = new Phone(court);
             phone.Accept();
-            Assert.Contains("ALERT Unos korisničkog računa: Korisnički račun je verifikovan. Broj povezanih predmeta je 3.", AddAccount(phone, "demo", "demo123"));
+            Assert.Contains("ALERT Unos korisničkog računa: Korisnički račun je verifikovan. Broj povezanih predmeta je 3.", phone.AddAccount("demo", "demo123"));
             Assert.Contains("  - demo", phone.Do("answer OK"));
             Assert.Contains("[AŽURIRAJ SVE PREDMETE (3)]", phone.Do("back"));
         }
@@ -137,7 +128,7 @@ namespace PelroLin.Tests
             using var court = new Court();
             using var phone = new Phone(court);
             phone.Accept();
-            Assert.Contains("ALERT Korisnički račun: Unesite korisničko ime i lozinku.", AddAccount(phone, "demo", ""));
+            Assert.Contains("ALERT Korisnički račun: Unesite korisničko ime i lozinku.", phone.AddAccount("demo", ""));
             phone.Do("answer OK");
             phone.Do("type entryPass wrong");
             Assert.Contains("ALERT Unos korisničkog računa: Korisničko ime ili lozinka nisu ispravni ili korisničkom računu nije pridružen niti jedan predmet.", phone.Do("tap bttnAdd"));

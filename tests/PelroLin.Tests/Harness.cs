@@ -139,6 +139,16 @@ namespace PelroLin.Tests
         // Licence accepted; the menu is shown.
         public string Accept() => Do("tap PRIHVATAM");
 
+        // From the menu: settings, the account row, the login typed and added; returns the screen after adding.
+        public string AddAccount(string user, string pass)
+        {
+            Do("tap cmdPostavke");
+            Do("row DODAJTE NOVI KORISNIČKI RAČUN");
+            Do("type entryUser " + user);
+            Do("type entryPass " + pass);
+            return Do("tap bttnAdd");
+        }
+
         // Quits the app, lets the test change the phone's files while it is off, and starts it again.
         public void Restart(Action whileOff = null)
         {

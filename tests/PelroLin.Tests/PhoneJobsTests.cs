@@ -17,13 +17,13 @@ namespace PelroLin.Tests
         {
             var phone = new Phone(court);
             phone.Accept();
-            phone.Do("tap POSTAVKE");
             if (secondLine != null)
+            {
+                phone.Do("tap POSTAVKE");
                 phone.Do("pick pickCaseList2ndLine " + secondLine);
-            phone.Do("row DODAJTE NOVI KORISNIČKI RAČUN");
-            phone.Do("type entryUser demo");
-            phone.Do("type entryPass demo123");
-            Assert.Contains("Broj povezanih predmeta je 3.", phone.Do("tap bttnAdd"));
+                phone.Do("back");
+            }
+            Assert.Contains("Broj povezanih predmeta je 3.", phone.AddAccount("demo", "demo123"));
             phone.Do("answer OK");
             phone.Do("back");
             if (update)
