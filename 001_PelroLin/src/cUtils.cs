@@ -1103,7 +1103,7 @@ namespace PelroLin
 
 			try
 			{
-				nRet = await _dbConnection.Table<tblCasesRow>().CountAsync();
+				nRet = await _dbConnection.Table<tblCalendar>().CountAsync();
 			}
 			catch (Exception)
 			{
@@ -1296,6 +1296,12 @@ namespace PelroLin
 			int nRet = -1;
 			try
 			{
+				int nCount = await pushIsCaseInPushTable(sCcn);
+				if (nCount > 0)
+				{
+					await pushUnsubscribeCase(sCcn);
+				}
+
 				string sql = "delete from Cases where ccn = ?";
 				nRet = await _dbConnection.ExecuteAsync(sql, sCcn);
 
@@ -1304,12 +1310,6 @@ namespace PelroLin
 
 				sql = "delete from Radnje where ccn = ?";
 				await _dbConnection.ExecuteAsync(sql, sCcn);
-
-				int nCount = await pushIsCaseInPushTable(sCcn);
-				if (nCount > 0)
-				{
-					pushUnsubscribeCase(sCcn);
-				}
 			}
 			catch (Exception e)
 			{
@@ -1484,7 +1484,7 @@ namespace PelroLin
 
 			var asParams = sIn.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-			bool bAnyPhraseInComparison = Array.Exists(asParams, obj => obj.Length < 3);
+			bool bAnyPhraseInComparison = asParams.Length == 0 || Array.Exists(asParams, obj => obj.Length < 3);
 
 			if (bAnyPhraseInComparison)
 				return -1;
@@ -1498,7 +1498,7 @@ namespace PelroLin
 			sIn = string.Format("%{0}%", sIn);
 			asParams[0] = string.Format("%{0}%", asParams[0]);
 
-			sSQL = string.Format("select ccn, user_desc, ifNull(json, '')!=ifNull(json_new, ''), json_new from cases where json_new {0} like ? or ccn {1} like ? COLLATE NOCASE", sNot, sNot);
+			sSQL = string.Format("select ccn, user_desc, ifNull(json, '')!=ifNull(json_new, '') as updated, json_new from cases where json_new {0} like ? {2} ccn {1} like ? COLLATE NOCASE", sNot, sNot, sNot.Length > 0 ? "and" : "or");
 
 			try
 			{
@@ -1525,7 +1525,7 @@ namespace PelroLin
 						bNegation = true;
 					}
 
-					listRes = listRes.FindAll(obj => obj.json_new.Contains(asParams[nIdx]) == bNegation);
+					listRes = listRes.FindAll(obj => obj.json_new.ToUpper().Contains(asParams[nIdx]) == bNegation);
 					if (listRes.Count == 0)
 					{
 						return 0;
@@ -2318,8 +2318,8 @@ namespace PelroLin
 
 		public async Task<int> updateDB_resetLastUpdateDate()
 		{
-			string sql = string.Format("update Cases set last_updated_date = {0}, last_local_updated_date = {1}, json = '', json_new=''", _blankDate, _blankDate);
-			int res = await _dbConnection.ExecuteAsync(sql);
+			string sql = "update Cases set last_updated_date = ?, last_local_updated_date = ?, json = '', json_new=''";
+			int res = await _dbConnection.ExecuteAsync(sql, _blankDate, _blankDate);
 
 			sql = "delete from SecLine";
 			await _dbConnection.ExecuteAsync(sql);
@@ -3091,8 +3091,8 @@ namespace PelroLin
 
 		public string translate2Latin(string sIn)
 		{
-			string sCyrl = "bcčćdđfghiklmnprsštuvzžBCČĆDĐFGHILMNPRSŠTUVZŽ";
-			string sLat = "бцчћдђфгхиклмнпрсштувзжБЦЧЋДЂФГХИЛМНПРСШТУВЗЖ";
+			string sCyrl = "bcčćdđfghiklmnprsštuvzžBCČĆDĐFGHILMNPRSŠTUVZŽaejoAEJKO";
+			string sLat = "бцчћдђфгхиклмнпрсштувзжБЦЧЋДЂФГХИЛМНПРСШТУВЗЖаејоАЕЈКО";
 
 			if (string.IsNullOrEmpty(sIn))
 				return sIn;
@@ -3104,11 +3104,6 @@ namespace PelroLin
 				sRes = sRes.Replace("Opštinsk", "Općinsk");
 				sRes = sRes.Replace("opštinsk", "općinsk");
 				sRes = sRes.Replace("OPŠTINSK", "OPĆINSK");
-			}
-
-			if (_selectedLangId == "C")
-			{
-				return sRes;
 			}
 
 			for (int nIdx = 0; nIdx < sCyrl.Length; nIdx++)
@@ -3273,7 +3268,7 @@ namespace PelroLin
 
 			var url = string.Format("{0}oInsertMobiLog", _sBaseUrl);
 
-			using (_client = new HttpClient())
+			using (var client = new HttpClient())
 			{
 				var values = new Dictionary<string, string>
 				{
@@ -3289,10 +3284,10 @@ namespace PelroLin
 
 				try
 				{
-					_client.Timeout = TimeSpan.FromSeconds(_timeoutHttpsSendStatSec);
+					client.Timeout = TimeSpan.FromSeconds(_timeoutHttpsSendStatSec);
 					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
-					await _client.PostAsync(url, content, cancellationToken);
+					await client.PostAsync(url, content, cancellationToken);
 				}
 				catch (Exception e)
 				{

@@ -141,7 +141,8 @@ namespace PelroLin
         /// </summary>
         private async Task DoAllDocs()
         {
-            await httpAllDocs(_parAPI);
+            if (await httpAllDocs(_parAPI) != "0")
+                await DisplayAlert(_mUtils.translateString("Dokumenti"), _mUtils.translateString("Greška u internet komunikaciji"), "OK");
             //
             // binding !!!
             listView.ItemsSource = null;

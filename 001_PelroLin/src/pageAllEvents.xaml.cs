@@ -73,7 +73,8 @@ namespace PelroLin
         }
         async Task DoAllEvenrs()
         {
-            await httpAllEvents(_parAPI);
+            if (await httpAllEvents(_parAPI) != "0")
+                await DisplayAlert(_mUtils.translateString("Radnje"), _mUtils.translateString("Greška u internet komunikaciji"), "OK");
             // Clearing the source before assigning the same list again makes the list view
             // rebuild, because assigning the same instance alone may not refresh it.
             listView.ItemsSource = null;

@@ -91,7 +91,8 @@ namespace PelroLin
 
         private async Task DoAllParties()
         {
-            await httpAllParties(_parAPI);
+            if (await httpAllParties(_parAPI) != "0")
+                await DisplayAlert(_mUtils.translateString("Stranke"), _mUtils.translateString("Greška u internet komunikaciji"), "OK");
             // binding !!!
             listView.ItemsSource = null;
             listView.ItemsSource = _lstDataRows;

@@ -70,6 +70,7 @@ namespace PelroLin {
             if (_bIsNotificationRefresh == true) {
                 if (await _mUtils.pushIsCaseInPushTable(_ccn) == 0) {
                     await Navigation.PopAsync(false);
+                    return;
                 }
             }
 
@@ -607,7 +608,7 @@ namespace PelroLin {
                                     // character leaves the code at 0, which is the party icon.
                                     int.TryParse(fsCellTxt.ToString().Substring(0, 1), out iIconNum);
                                 }
-                                string sTxt = fsCellTxt.ToString().Substring(2).TrimStart();
+                                string sTxt = fsCellTxt.ToString().Length < 2 ? "" : fsCellTxt.ToString().Substring(2).TrimStart();
                                 switch (iIconNum) {
                                     case 0:
                                         sLeftImageName = "iconStranka.png";
@@ -924,7 +925,7 @@ namespace PelroLin {
         protected async void Notification_Toggled(object sender, ToggledEventArgs e) {
             int nCountInsertedInPush = await _mUtils.pushIsCaseInPushTable(_ccn);
             // Turning notifications on requires stored case JSON. If there is none, the case is
-            // downloaded first, and the switch is not subscribed while the JSON stays empty.
+            // downloaded first; while the JSON stays empty nothing is subscribed and the switch goes back off.
             if (switchNotification.IsToggled == true) {
                 if (nCountInsertedInPush == 0) {
                     int nDBEmpty = await _mUtils.IsDBJsonEmpty(_ccn);
@@ -940,6 +941,7 @@ namespace PelroLin {
                         await DoCase();
                         IsRefreshing = false;
                         if (await _mUtils.IsDBJsonEmpty(_ccn) == 1) {
+                            switchNotification.IsToggled = false;
                             await DisplayAlert(_mUtils.translateString("Ažuriranje podataka"),
                                 _mUtils.translateString("Predmet mora biti ažuriran prije uključivanja ove opcije"), "OK");
                             return;

@@ -35,6 +35,7 @@ namespace PelroLin
 				await _mUtils.getCasesListFromDB(false, "");
 				// Snapshot of the full list, used to restore it when a search is cleared; the view
 				// itself lists _mUtils._lCasesToShow, which searchCasesDB appears to refill.
+				_lAllCasesToShow.Clear();
 				_lAllCasesToShow.AddRange(_mUtils._lCasesToShow);				
 				// The source is nulled before being reassigned because the list object is the same
 				// one, so assigning it alone would not redraw the rows.
@@ -63,6 +64,7 @@ namespace PelroLin
 					//remove archived case
 					nIdx = _mUtils._lCasesToShow.FindIndex(obj => obj.ccn.Equals(_sCcnToShow));
 					_mUtils._lCasesToShow.RemoveAt(nIdx);
+					_lAllCasesToShow.RemoveAll(obj => obj.ccn.Equals(_sCcnToShow));
 					listView.ItemsSource = null;
 					listView.ItemsSource = _mUtils._lCasesToShow;
 					await _mUtils.DeleteCaseFromDB(_sCcnToShow);           //Case is in status "archived now"   

@@ -124,7 +124,7 @@ namespace PelroLin
 				int _nRetCode;
 				if (int.TryParse (
 					await accVerification (entryUser.Text.Trim (), entryPass.Text.Trim ()), 
-					out _nRetCode))
+					out _nRetCode) && _nRetCode >= 0)
 				{
 					IsBusy = false;
 					_IsCheckAction = false;
@@ -234,6 +234,12 @@ namespace PelroLin
 						}
 					}
 				}
+				else
+				{
+					await DisplayAlert(_mUtils.translateString("Korisnički račun"),
+						_mUtils.translateString(_nRetCode == -3 ? "Neuspjela provjera korisničkog računa. Molimo pokušajte ponovo." : "Greška u internet komunikaciji"),
+						"OK");
+				}
 			}
 
 			updateLayout ();
@@ -291,8 +297,8 @@ namespace PelroLin
 					"Isključi")
 				);
 
-			if (sAnswer == _mUtils.translateString (
-				"Odustani"))
+			if (sAnswer != _mUtils.translateString (
+				"Isključi"))
 				return;
 
 			await _mUtils.deleteDB_all_account_cases ();

@@ -92,9 +92,8 @@ namespace PelroLin
         {
             string sMesg = _mUtils.translateString("Jeste li sigurni da želite isključiti sudski predmet iz pregleda na ovom uređaju?");
             var answer = await DisplayActionSheet(sMesg,_mUtils.translateString("Odustani"),_mUtils.translateString("Isključi"));
-            // Only an explicit cancel stops the delete. Any other answer, including dismissing the
-            // sheet, goes on to remove the case.
-            if (answer == _mUtils.translateString("Odustani"))
+            // Only an explicit "Isključi" removes the case; cancel or a dismissed sheet keeps it.
+            if (answer != _mUtils.translateString("Isključi"))
                 return;
             await _mUtils.deleteWacFromDB(entryCcn.Text);
             await Navigation.PopAsync(false);

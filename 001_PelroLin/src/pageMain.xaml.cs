@@ -408,8 +408,8 @@ namespace PelroLin
         /// <summary>
         /// Updates the cases in _lstCasesToUpdate one at a time. With bListProvided false, the list
         /// is built here, the account is checked and the case list opens afterwards. Returns -1
-        /// when the account check is canceled and 0 otherwise, including after a cancel inside the
-        /// loop.
+        /// when the account check fails or is canceled and 0 otherwise, including after a cancel
+        /// inside the loop.
         /// </summary>
         async Task<int> AzurirajPredmete(bool bListProvided = false)
         {
@@ -438,10 +438,12 @@ namespace PelroLin
                 if (!cConstants._bExcludeArchivedCases)
                 {
                     // The account check runs only when archived cases are included, because that
-                    // update uses the account's case list.
-                    await DoAccCount();
-                    if (_IsApiCanceled)
+                    // update uses the account's case list. A failed or canceled check ends the
+                    // update with the page idle again.
+                    if (await DoAccCount() < 0 || _IsApiCanceled)
                     {
+                        this.IsBusy = false;
+                        httpVisibility();
                         return -1;
                     }
                 }
@@ -628,8 +630,8 @@ namespace PelroLin
                                     // Each CCN in the reply is looked up in the update list. A
                                     // case without a wacc gets its CCN cleared, matching the empty
                                     // CCN that httpCase sends for such cases.
-                                    cConstants.requestData caseToUpdate = _mUtils._lstCasesToUpdate.Find(obj => obj.ccn.Equals(lToUpdate[nIdx]));
-                                    if (caseToUpdate.wacc.Length == 0 )
+                                    cConstants.requestData caseToUpdate = _mUtils._lstCasesToUpdate.Find(obj => lToUpdate[nIdx].Equals(obj.ccn));
+                                    if (string.IsNullOrEmpty(caseToUpdate.wacc))
                                     {
                                         caseToUpdate.ccn = "";
                                     }

@@ -86,6 +86,10 @@ namespace PelroLin
             }
             else
             {
+                // A fresh date shows in the label's own colours; only a stale one is painted red below.
+                lblLastUpdate.TextColor = Color.Default;
+                lblLastUpdate.BackgroundColor = Color.Default;
+                stackLastUpdate.BackgroundColor = Color.Default;
                 try
                 {
                     // The stored date is read as YYMMDD with a two-digit year after 2000, e.g.
@@ -186,8 +190,8 @@ namespace PelroLin
                 string sFirstRow = _mUtils.translate2Cyrillyc(_mUtils.translateString(sTxt[nSelectedIdx]));
                 string sSLfield = String.Format("SecLine.{0}", sSLField[nSelectedIdx]);
 
-                // Only the case type, start date and court (indexes 1 to 3) get a "Label: "
-                // prefix; index 0 and the party or judge columns (4 and up) show the bare value.
+                // The case type, start date, court and judge (indexes 1 to 4) get a "Label: "
+                // prefix, as in the case list; index 0 and the party columns (5 and up) show the bare value.
                 if (nSelectedIdx == 0 || nSelectedIdx > 4)
                 {
                     sFirstRow = "";

@@ -20,6 +20,7 @@ namespace Android.Database
         string GetString(int columnIndex);
         int GetInt(int columnIndex);
         long GetLong(int columnIndex);
+        void Close();
     }
 }
 
@@ -129,6 +130,7 @@ namespace Android.Provider
         readonly string[] columns;
         readonly List<string[]> rows;
         int position = -1;
+        bool closed;
 
         public ProviderCursor(string[] columns, List<string[]> rows) { this.columns = columns; this.rows = rows; }
 
@@ -136,13 +138,14 @@ namespace Android.Provider
         public bool MoveToFirst() { position = 0; return rows.Count > 0; }
         public bool MoveToNext() { position++; return position < rows.Count; }
         public int GetColumnIndex(string columnName) => Array.FindIndex(columns, c => c.Equals(columnName, StringComparison.OrdinalIgnoreCase));
-        public string GetString(int columnIndex) => rows[position][columnIndex];
+        public string GetString(int columnIndex) => closed ? throw new InvalidOperationException("the cursor is closed") : rows[position][columnIndex];
+        public void Close() => closed = true;
         public int GetInt(int columnIndex) => (int)GetLong(columnIndex);
 
         public long GetLong(int columnIndex)
         {
             long value;
-            return long.TryParse(rows[position][columnIndex], out value) ? value : 0;
+            return long.TryParse(GetString(columnIndex), out value) ? value : 0;
         }
     }
 }
@@ -158,7 +161,7 @@ namespace Java.Util
         public override string ToString() => Info.Id;
     }
 
-    public enum CalendarField { Year = 1, Month = 2, Date = 5, DayOfMonth = 5, HourOfDay = 11, Minute = 12 }
+    public enum CalendarField { Year = 1, Month = 2, Date = 5, DayOfMonth = 5, HourOfDay = 11, Minute = 12, Second = 13, Millisecond = 14 }
 
     /// <summary>
     /// Like java.util.Calendar: holds "now" in its time zone; Set changes one field (month 0-based), the
@@ -168,7 +171,6 @@ namespace Java.Util
     {
         readonly TimeZone zone;
         readonly Dictionary<CalendarField, int> fields = new Dictionary<CalendarField, int>();
-        readonly int second, millisecond;
 
         Calendar(TimeZone zone)
         {
@@ -179,8 +181,8 @@ namespace Java.Util
             fields[CalendarField.Date] = now.Day;
             fields[CalendarField.HourOfDay] = now.Hour;
             fields[CalendarField.Minute] = now.Minute;
-            second = now.Second;
-            millisecond = now.Millisecond;
+            fields[CalendarField.Second] = now.Second;
+            fields[CalendarField.Millisecond] = now.Millisecond;
         }
 
         public static Calendar GetInstance(TimeZone zone) => new Calendar(zone);
@@ -194,7 +196,7 @@ namespace Java.Util
                 var local = new DateTime(fields[CalendarField.Year], 1, 1, 0, 0, 0, DateTimeKind.Unspecified)
                     .AddMonths(fields[CalendarField.Month]).AddDays(fields[CalendarField.Date] - 1)
                     .AddHours(fields[CalendarField.HourOfDay]).AddMinutes(fields[CalendarField.Minute])
-                    .AddSeconds(second).AddMilliseconds(millisecond);
+                    .AddSeconds(fields[CalendarField.Second]).AddMilliseconds(fields[CalendarField.Millisecond]);
                 return new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(local, zone.Info)).ToUnixTimeMilliseconds();
             }
         }

@@ -289,7 +289,8 @@ namespace Android.Stubs
                 Enable(child);
         }
 
-        /// <summary>Answers the alert or action sheet on top with one of its buttons; false when it has none such.</summary>
+        /// <summary>Answers the alert or action sheet on top with one of its buttons; false when it has none such.
+        /// A null button dismisses an action sheet as Android does (back or a tap outside): it answers null.</summary>
         public static bool Answer(string button)
         {
             lock (dialogs)
@@ -306,8 +307,8 @@ namespace Android.Stubs
                 }
                 if (top is ActionSheetArguments sheet)
                 {
-                    var choice = new[] { sheet.Destruction, sheet.Cancel }.Concat(sheet.Buttons ?? new string[0]).FirstOrDefault(b => Same(button, b));
-                    if (choice == null)
+                    var choice = button == null ? null : new[] { sheet.Destruction, sheet.Cancel }.Concat(sheet.Buttons ?? new string[0]).FirstOrDefault(b => Same(button, b));
+                    if (choice == null && button != null)
                         return false;
                     dialogs.Remove(top);
                     sheet.SetResult(choice);

@@ -19,9 +19,11 @@ namespace Android.Views
 
     public class MotionEvent : Java.Lang.Object
     {
+        readonly float x;
         public MotionEventActions Action { get; }
-        public float RawX { get; }
-        public MotionEvent(MotionEventActions action, float rawX) { Action = action; RawX = rawX; }
+        /// <summary>A touch at x, in the touched view's own coordinates.</summary>
+        public MotionEvent(MotionEventActions action, float x) { Action = action; this.x = x; }
+        public float GetX() => x;
     }
 
     public class View : Java.Lang.Object
@@ -35,7 +37,9 @@ namespace Android.Views
         public View(Android.Content.Context context) { }
 
         public int Id { get; set; }
+        public int Left { get; set; }
         public int Right { get; set; } = 1080;
+        public int Width => Right - Left;
         public Android.Content.Res.ColorStateList BackgroundTintList { get; set; }
         public IOnTouchListener TouchListener { get; private set; }
 

@@ -96,6 +96,20 @@ namespace PelroLin.Tests
             Assert.Contains("=== ПОДЕШАВАЊА", settings);
             Assert.Contains("ДОДАЈТЕ НОВИ КОРИСНИЧКИ НАЛОГ", settings);
             Assert.Contains("[ПРИКАЖИ ПРЕДМЕТЕ] (disabled)", phone.Do("back"));
+
+            // a search typed in Cyrillic finds the cases, whose data is in Latin
+            phone.Do("tap cmdPostavke");
+            phone.Do("row ДОДАЈТЕ НОВИ КОРИСНИЧКИ НАЛОГ");
+            phone.Do("type entryUser demo");
+            phone.Do("type entryPass demo123");
+            phone.Do("tap bttnAdd");
+            phone.Do("answer OK");
+            phone.Do("back");
+            phone.Do("tap bttnAzuriraj");
+            phone.Do("type entrySearch сарајеву");
+            string found = phone.Do("tap bttnSearch");
+            Assert.Contains(Sarajevo, found);
+            Assert.DoesNotContain(Mostar, found);
         }
 
         [Fact]
@@ -141,9 +155,15 @@ namespace PelroLin.Tests
         {
             using var court = new Court();
             using var phone = WithAccount(court);
-            EditData(court, data => data["accounts"][0]["parties"] = new JsonArray("101", "6011"));
+            string good = File.ReadAllText(court.DataFile);
+            court.Edit(_ => "{");   // the court's server fails
             phone.Do("tap cmdPostavke");
             phone.Do("row demo");
+            Assert.Contains("ALERT Korisnički račun: Greška u internet komunikaciji", phone.Do("tap bttnCheck"));
+            phone.Do("answer OK");
+            court.Edit(_ => good);
+
+            EditData(court, data => data["accounts"][0]["parties"] = new JsonArray("101", "6011"));
             string check = phone.Do("tap bttnCheck");
             Assert.Contains("ALERT Korisnički račun: Novi predmet(i): / " + Single, check);
             Assert.Contains("Istekao uvid:", check);
@@ -161,6 +181,8 @@ namespace PelroLin.Tests
             phone.Do("tap cmdPostavke");
             phone.Do("row demo");
             Assert.Contains("SHEET Jeste li sigurni da želite isključiti korisnički račun iz pregleda na ovom uređaju?", phone.Do("tap bttnDeactivate"));
+            Assert.Contains("(pageEditAccount)", phone.Do("back"));   // a dismissed sheet keeps the account
+            phone.Do("tap bttnDeactivate");
             Assert.Contains("  - DODAJTE NOVI KORISNIČKI RAČUN", phone.Do("answer Isključi"));
             Assert.Contains("[AŽURIRAJ SVE PREDMETE (0)] (disabled)", phone.Do("back"));
         }
@@ -174,12 +196,24 @@ namespace PelroLin.Tests
             phone.Do("tap cmdPostavke");
             Assert.Contains("ALERT Novi sudski predmet: Predmet je uspješno dodan u listu!", AddSingle(phone, Single, "AB12C D34EF 56GH7 8JK90", "Moj predmet"));
             Assert.Contains("  - " + Single + " | Moj predmet", phone.Do("answer OK"));
+            phone.Do("back");
+            phone.Do("tap AŽURIRAJ SVE");
+            phone.Do("row " + Single);
+            phone.Do("answer OK");
+            phone.Do("toggle switchNotification");
+            court.Expect("PUSH insert token=phone-push-token case=6001/1 1");
+            phone.Do("back");
+            phone.Do("back");
+            phone.Do("tap cmdPostavke");
 
             string shown = phone.Do("row " + Single);
             Assert.Contains("ENTRY entryWacc = \"AB12C D34EF 56GH7 8JK90\" (read-only)", shown);
             Assert.Contains("ENTRY entryDesc = \"Moj predmet\" (read-only)", shown);
             Assert.Contains("SHEET Jeste li sigurni da želite isključiti sudski predmet iz pregleda na ovom uređaju?", phone.Do("tap bttnDeactivate"));
+            Assert.Contains("ENTRY entryWacc", phone.Do("back"));   // a dismissed sheet keeps the case
+            phone.Do("tap bttnDeactivate");
             Assert.DoesNotContain(Single, phone.Do("answer Isključi"));
+            court.Expect("PUSH delete token=phone-push-token case=6001/1 1");   // its notices are switched off first
         }
 
         [Fact]
@@ -224,6 +258,8 @@ namespace PelroLin.Tests
             list = phone.Do("tap AŽURIRAJ SVE");
             court.Expect("Status: [ RE4: 1,  UC: 1, ]");
             Assert.Contains("LIST listView\n  - " + Mostar + " | {iconMoreRed.png}", list);
+            phone.Do("type entrySearch 023456");
+            Assert.Contains("  - " + Mostar + " | {iconMoreRed.png}", phone.Do("tap Traži"));
 
             string casePage = phone.Do("row " + Mostar);
             Assert.Contains("Tuženi: Novi tuženi d.o.o. | (bg #FFF0E68C)", casePage);
@@ -231,16 +267,31 @@ namespace PelroLin.Tests
         }
 
         [Fact]
-        public void FailedDownloadsAreListed()
+        public void FailedAccountCheckEndsTheUpdateAndFailedDownloadsAreListed()
         {
             var court = new Court();
-            using var phone = WithAccount(court);
-            court.Dispose();
-            Assert.Contains("ALERT Ažuriranje predmeta: Greška u internet komunikaciji", phone.Do("tap AŽURIRAJ SVE"));
-            string failed = phone.Do("answer OK");
+            using (var phone = WithAccount(court))
+            {
+                court.Dispose();
+                Assert.Contains("ALERT Ažuriranje predmeta: Greška u internet komunikaciji", phone.Do("tap AŽURIRAJ SVE"));
+                string menu = phone.Do("answer OK");
+                Assert.DoesNotContain("ALERT", menu);
+                Assert.Contains("[AŽURIRAJ SVE PREDMETE (3)]", menu);
+                Assert.DoesNotContain("(3)] (disabled)", menu);
+            }
+
+            var second = new Court();
+            using var single = new Phone(second);
+            single.Accept();
+            single.Do("tap cmdPostavke");
+            AddSingle(single, Single, SingleCode);
+            single.Do("answer OK");
+            single.Do("back");
+            second.Dispose();
+            string failed = single.Do("tap AŽURIRAJ SVE");
             Assert.Contains("Ažuriranje neuspješno za predmet(e):", failed);
-            Assert.Contains(Sarajevo, failed);
-            Assert.Contains("(pageCasesList)", phone.Do("answer OK"));
+            Assert.Contains(Single, failed);
+            Assert.Contains("(pageCasesList)", single.Do("answer OK"));
         }
 
         [Fact]
@@ -258,6 +309,16 @@ namespace PelroLin.Tests
             found = phone.Do("tap Traži");
             Assert.Contains(Sarajevo, found);
             Assert.DoesNotContain(Mostar, found);
+
+            phone.Do("type entrySearch sud sarajevu");
+            found = phone.Do("tap Traži");
+            Assert.Contains(Sarajevo, found);
+            Assert.DoesNotContain(Mostar, found);
+
+            phone.Do("type entrySearch -sarajevu");
+            found = phone.Do("tap Traži");
+            Assert.DoesNotContain(Sarajevo, found);
+            Assert.Contains(Mostar, found);
 
             phone.Do("type entrySearch sa");
             Assert.Contains("ALERT Pretraga predmeta: Pojmovi za pretragu moraju sadržavati najmanje tri karaktera", phone.Do("tap Traži"));
@@ -291,12 +352,15 @@ namespace PelroLin.Tests
             using var court = new Court();
             using var phone = WithAccount(court);
             phone.Do("tap AŽURIRAJ SVE");
+            phone.Do("type entrySearch 034567");
+            phone.Do("tap Traži");
             phone.Do("row " + Archived);
             phone.Do("answer OK");
             Assert.Contains("ALERT Ažuriranje podataka: Predmet " + Archived + " je arhiviran i nije raspoloživ za pregled.", phone.Do("refresh"));
             string list = phone.Do("answer OK");
             Assert.Contains("(pageCasesList)", list);
             Assert.DoesNotContain(Archived, list);
+            Assert.DoesNotContain(Archived, phone.Do("type entrySearch "));   // nor does it come back with the full list
         }
 
         [Fact]

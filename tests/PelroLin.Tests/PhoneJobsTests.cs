@@ -75,6 +75,8 @@ namespace PelroLin.Tests
             Assert.DoesNotContain("VIEWER", docx);
             // the page's list comes back after the download's spinner
             Assert.Contains("PRIKAŽI SVE DOKUMENTE", phone.Do("answer OK"));
+            court.Edit(data => data.Replace("podnesak_tuzitelja.docx", "podnesak_tuzitelja.xyz"));   // a type without a MIME type
+            Assert.Contains("instalirate preglednik za xyz datoteke. [OK]", phone.Do("row Podnesak tužitelja od 20.02.2025"));
         }
 
         [Fact]
@@ -90,6 +92,8 @@ namespace PelroLin.Tests
             string id = Regex.Match(saved, @"CALENDAR SAVED (\d+)").Groups[1].Value;
             Assert.NotEqual("", id);
             Assert.Contains($"- {Hearing} | {{iconCalendarDone.png}}", saved);
+            using (var calendar = new SQLite.SQLiteConnection(Path.Combine(phone.Folder, "storage", "calendar.db")))
+                Assert.Equal(0L, calendar.ExecuteScalar<long>("select dtstart % 60000 from Events where _id = ?", id));   // on the minute
             Assert.Contains("CALENDAR VIEW " + id, phone.Do("row " + Hearing));
         }
 

@@ -31,9 +31,11 @@ namespace PelroLin.Droid
 
             if (cur.MoveToFirst())
             {
+                cur.Close();
                 return true;
             }
 
+            cur.Close();
             return false;
         }
 
@@ -90,7 +92,7 @@ namespace PelroLin.Droid
             {
                 do
                 {
-                    if (cur.GetString(1).Equals(sSyncCal, StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(cur.GetString(1), sSyncCal, StringComparison.InvariantCultureIgnoreCase))
                     {
                         nCalId = cur.GetInt(0);
 
@@ -103,6 +105,7 @@ namespace PelroLin.Droid
                     }
                 } while (cur.MoveToNext());
             }
+            cur.Close();
 
             if ((nCalId == -1) && (nCalIdPrimary == -1))
                 return (1);
@@ -199,6 +202,8 @@ namespace PelroLin.Droid
             c.Set(CalendarField.Minute, min);
             c.Set(CalendarField.Month, month - 1);
             c.Set(CalendarField.Year, yr);
+            c.Set(CalendarField.Second, 0);
+            c.Set(CalendarField.Millisecond, 0);
 
             return (c.TimeInMillis);
         }
@@ -219,6 +224,7 @@ namespace PelroLin.Droid
 
             if (cur.MoveToFirst())
                 cur.GetLong(nThis);
+            cur.Close();
 
             var cur2 = cr.Query(CalendarContract.Events.ContentUri, new String[] { "MAX(_id) as max_id" }, null, null, "_id");
 
@@ -228,6 +234,7 @@ namespace PelroLin.Droid
 
 
             var onrep = cur2.GetLong(nThis);
+            cur2.Close();
             return (onrep + 1);
         }
     }

@@ -116,10 +116,13 @@ namespace PelroLin.Droid
             var cursorEvent = cr.Query(CalendarContract.Events.ContentUri, ProjectionCalendar, sEventSelectString, new string[] { sLikeArg, sLikeArg }, "_id DESC");
             if (cursorEvent.MoveToFirst())
             {
-                return cursorEvent.GetLong(cursorEvent.GetColumnIndex("_id"));
+                long lId = cursorEvent.GetLong(cursorEvent.GetColumnIndex("_id"));
+                cursorEvent.Close();
+                return lId;
             }
             else
             {
+                cursorEvent.Close();
                 return -1;
             }
         }
@@ -206,6 +209,7 @@ namespace PelroLin.Droid
 
                     
                 }
+                cursor.Close();
             }
         }
         long GetLastEventId(Android.Content.ContentResolver cr)
@@ -214,7 +218,9 @@ namespace PelroLin.Droid
             var cursor = cr.Query(CalendarContract.Events.ContentUri, projection, null, null, "");
             cursor.MoveToFirst();
             // If there is an event, it's id will be in the first column, otherwise it will skip this and return 0.
-            return cursor.GetLong(cursor.GetColumnIndex("max_id"));
+            long lMaxId = cursor.GetLong(cursor.GetColumnIndex("max_id"));
+            cursor.Close();
+            return lMaxId;
         }
 
         /// <summary>
@@ -230,6 +236,8 @@ namespace PelroLin.Droid
             c.Set(CalendarField.Minute, min);
             c.Set(CalendarField.Month, month - 1);
             c.Set(CalendarField.Year, yr);
+            c.Set(CalendarField.Second, 0);
+            c.Set(CalendarField.Millisecond, 0);
 
             return c.TimeInMillis;
         }

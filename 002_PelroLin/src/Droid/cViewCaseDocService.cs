@@ -62,8 +62,9 @@ namespace PelroLin.Droid
 			if (intent.ResolveActivity(context.PackageManager)==null)
 			{
 				// The message names the MIME subtype, so "application/pdf" becomes "pdf".
-				var str2 = mime.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
-				var sFormat = mime;
+				// An unknown extension has no MIME type, so the extension itself is named.
+				var str2 = mime?.LastIndexOf("/", StringComparison.OrdinalIgnoreCase) ?? -1;
+				var sFormat = mime ?? ext;
 				if (str2 != -1)
 				{
 					sFormat = (mime.Substring(System.Math.Min(str2 + 1, mime.Length-1)));

@@ -47,8 +47,8 @@ namespace PelroLin.Droid.Effects
                 EditText ed = (EditText)v;
 
                 // Index 2 is the right-hand drawable; the hit area is an icon-wide strip at the
-                // field's right edge.
-                if (e.RawX >= ed.Right - ed.GetCompoundDrawables()[2].Bounds.Width())
+                // field's right edge, in the field's own coordinates.
+                if (e.GetX() >= ed.Width - ed.GetCompoundDrawables()[2].Bounds.Width())
                 {
                     ed.Text = string.Empty;
                     // Consumes the touch. Returning false elsewhere keeps normal cursor and focus

@@ -42,7 +42,7 @@ namespace PelroLin.Droid.Renders
         {
             base.Dispose(disposing);
 
-            if (disposing)
+            if (disposing && _toolbar != null)
             {
                 _toolbar.ChildViewAdded -= Toolbar_ChildViewAdded;
             }
@@ -51,8 +51,8 @@ namespace PelroLin.Droid.Renders
         private void Toolbar_ChildViewAdded(object sender, ViewGroup.ChildViewAddedEventArgs e)
         {
             var x = e.Child.GetType();
-            // Exact type match; only a plain TextView counts as the title.
-            if (e.Child.GetType() == typeof(TextView))
+            // The title is a TextView or one of its subclasses (AppCompatTextView).
+            if (e.Child is TextView)
             {
                 var tv = (TextView)e.Child;
                 var tf = Typeface.CreateFromAsset(Forms.Context.ApplicationContext.Assets, "Roboto-Condensed.ttf");
