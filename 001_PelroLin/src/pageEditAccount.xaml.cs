@@ -236,6 +236,7 @@ namespace PelroLin
 				}
 				else
 				{
+					IsBusy = false;
 					await DisplayAlert(_mUtils.translateString("Korisnički račun"),
 						_mUtils.translateString(_nRetCode == -3 ? "Neuspjela provjera korisničkog računa. Molimo pokušajte ponovo." : "Greška u internet komunikaciji"),
 						"OK");
