@@ -36,6 +36,18 @@ namespace PelroLin.Tests
             return phone;
         }
 
+        // A phone past the licence with the single case stored by its access code, back on the menu.
+        static Phone WithSingle(Court court)
+        {
+            var phone = new Phone(court);
+            phone.Accept();
+            phone.Do("tap cmdPostavke");
+            AddSingle(phone, Single, SingleCode);
+            phone.Do("answer OK");
+            phone.Do("back");
+            return phone;
+        }
+
         static void EditData(Court court, Action<JsonNode> change)
         {
             var data = JsonNode.Parse(File.ReadAllText(court.DataFile));
@@ -281,12 +293,7 @@ namespace PelroLin.Tests
             }
 
             var second = new Court();
-            using var single = new Phone(second);
-            single.Accept();
-            single.Do("tap cmdPostavke");
-            AddSingle(single, Single, SingleCode);
-            single.Do("answer OK");
-            single.Do("back");
+            using var single = WithSingle(second);
             second.Dispose();
             string failed = single.Do("tap AŽURIRAJ SVE");
             Assert.Contains("Ažuriranje neuspješno za predmet(e):", failed);
@@ -401,12 +408,7 @@ namespace PelroLin.Tests
                 var rows = Case(data, Single)["json"]["radnje"][0].AsArray();
                 rows.Insert(0, new JsonObject { ["p"] = "RADNJA", ["t"] = "Ročište", ["v"] = $"Pretres ({DateTime.Today.AddDays(1):dd.MM.yyyy} 09:00:00) sudnica 7" });
             });
-            using var phone = new Phone(court);
-            phone.Accept();
-            phone.Do("tap cmdPostavke");
-            AddSingle(phone, Single, SingleCode);
-            phone.Do("answer OK");
-            phone.Do("back");
+            using var phone = WithSingle(court);
             phone.Do("tap AŽURIRAJ SVE");
             string menu = phone.Do("back");
             Assert.Contains("[PRIKAŽI RADNJE (4)]", menu);
