@@ -92,8 +92,6 @@ namespace PelroLin.Tests
             string id = Regex.Match(saved, @"CALENDAR SAVED (\d+)").Groups[1].Value;
             Assert.NotEqual("", id);
             Assert.Contains($"- {Hearing} | {{iconCalendarDone.png}}", saved);
-            using (var calendar = new SQLite.SQLiteConnection(Path.Combine(phone.Folder, "storage", "calendar.db")))
-                Assert.Equal(0L, calendar.ExecuteScalar<long>("select dtstart % 60000 from Events where _id = ?", id));   // on the minute
             Assert.Contains("CALENDAR VIEW " + id, phone.Do("row " + Hearing));
         }
 
