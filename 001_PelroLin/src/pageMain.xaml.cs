@@ -790,7 +790,7 @@ namespace PelroLin
                                 string sJson = _mUtils.ExtractStringBetweenTags(sResult, "json");
                                 if (sJson.Length>0)
                                 {
-                                    return _mUtils.updateDBFromJson(sStatusCode, sJson, sStartDate, par.case_id,par.phase_id).ToString ();
+                                    return (await _mUtils.updateDBFromJson(sStatusCode, sJson, sStartDate, par.case_id,par.phase_id)).ToString ();
                                 }
                             }
                         }
