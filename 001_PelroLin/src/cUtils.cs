@@ -2086,7 +2086,7 @@ namespace PelroLin
 				}
 
 				List<jsonSection> jsonStranka = jsons;
-				string sudija = jsonStranka.Find(x => x.p.Equals("SUD", StringComparison.OrdinalIgnoreCase)).v;
+				string sud = jsonStranka.Find(x => x.p.Equals("SUD", StringComparison.OrdinalIgnoreCase)).v;
 				string vrsta = jsonStranka.Find(x => x.p.Equals("CTP_NAME", StringComparison.OrdinalIgnoreCase)).v;
 				string datum_pocetka = jsonStranka.Find(x => x.p.Equals("BEGIN_DATE", StringComparison.OrdinalIgnoreCase)).v;
 
@@ -2150,7 +2150,7 @@ namespace PelroLin
 						ccn = sCCN,
 						vrsta = vrsta,
 						datum_pocetka = datum_pocetka,
-						sud = sudija,
+						sud = sud,
 						sudija = sSudija,
 						tuzeni = sTuzeni, 
 						tuzilac = sTuzilac
@@ -2163,7 +2163,7 @@ namespace PelroLin
 					// update 2nd line values
 					var listRes = await _dbConnection.Table<tblSecLineRow>().Where(v => v.ccn == sCCN).FirstAsync();
 
-					listRes.sud = sudija;
+					listRes.sud = sud;
 					listRes.sudija = sSudija;
 					listRes.datum_pocetka = datum_pocetka;
 					listRes.vrsta = vrsta;
@@ -3091,8 +3091,8 @@ namespace PelroLin
 
 		public string translate2Latin(string sIn)
 		{
-			string sCyrl = "bcčćdđfghiklmnprsštuvzžBCČĆDĐFGHILMNPRSŠTUVZŽaejoAEJKO";
-			string sLat = "бцчћдђфгхиклмнпрсштувзжБЦЧЋДЂФГХИЛМНПРСШТУВЗЖаејоАЕЈКО";
+			string sLat = "bcčćdđfghiklmnprsštuvzžBCČĆDĐFGHILMNPRSŠTUVZŽaejoAEJKO";
+			string sCyrl = "бцчћдђфгхиклмнпрсштувзжБЦЧЋДЂФГХИЛМНПРСШТУВЗЖаејоАЕЈКО";
 
 			if (string.IsNullOrEmpty(sIn))
 				return sIn;
@@ -3106,9 +3106,9 @@ namespace PelroLin
 				sRes = sRes.Replace("OPŠTINSK", "OPĆINSK");
 			}
 
-			for (int nIdx = 0; nIdx < sCyrl.Length; nIdx++)
+			for (int nIdx = 0; nIdx < sLat.Length; nIdx++)
 			{
-				sRes = sRes.Replace(sLat[nIdx], sCyrl[nIdx]);
+				sRes = sRes.Replace(sCyrl[nIdx], sLat[nIdx]);
 			}
 
 			sRes = sRes.Replace("љ", "lj");

@@ -164,7 +164,7 @@ namespace PelroLin
             TimeSpan diffDateTime = DateTime.Now - _updateDateTimeStart;
             double result = 0;
             result = diffDateTime.TotalSeconds;
-            string rowsCount = string.Format("[{0} = 1]", _sUpdateStatus);
+            string sStatusPart = string.Format("[{0} = 1]", _sUpdateStatus);
             // For example, after 2.5 seconds with 12 events this gives "Sec: 2.50 # Events: 12,
             // ccn = …".
             string sComments = string.Format("Sec: {0:#0.00} # Events: {1}, ccn = {2}", diffDateTime.TotalSeconds, _lstDataRows.Count, _ccn);
@@ -172,8 +172,8 @@ namespace PelroLin
             string sParams = string.Format("Username: {0}",sUsername);
             if (sUsername.Length == 0)
                 sParams = "wacc only";
-            string apiOpinion = cConstants._sApiUrl;
-            string fleURLvalidate = $"{apiOpinion}oInsertMobiLog";
+            string apiURL = cConstants._sApiUrl;
+            string sUrl = $"{apiURL}oInsertMobiLog";
             using (_client = new HttpClient())
             {
                 var values = new Dictionary<string, string> {
@@ -191,7 +191,7 @@ namespace PelroLin
                     CancellationToken cancellationToken = new CancellationTokenSource().Token;
                     // The response is ignored and every exception is swallowed, so logging never
                     // interrupts the page.
-                    var response = await _client.PostAsync(fleURLvalidate, content, cancellationToken);
+                    var response = await _client.PostAsync(sUrl, content, cancellationToken);
                 }
                 catch (Exception)
                 {

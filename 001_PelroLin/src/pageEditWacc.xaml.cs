@@ -163,8 +163,8 @@ namespace PelroLin
         /// </summary>
         public async Task<string> waccValidation_V3(string sCcn, string sWacc)
         {
-            string apiOpinion = cConstants._sApiUrl;
-            string fleURLvalidate = $"{apiOpinion}oValidateWacc_V3";
+            string apiURL = cConstants._sApiUrl;
+            string sUrl = $"{apiURL}oValidateWacc_V3";
 
             // Assigning inside the using disposes the client when the call chain returns, and
             // nested calls put their own client in the same field.
@@ -181,7 +181,7 @@ namespace PelroLin
                 {
                     clientValidate.Timeout = TimeSpan.FromSeconds(cConstants._timeoutHttpsVerifyWacc);
                     CancellationToken cancellationToken = new CancellationTokenSource().Token;
-                    var response = await clientValidate.PostAsync(fleURLvalidate, content, cancellationToken);
+                    var response = await clientValidate.PostAsync(sUrl, content, cancellationToken);
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string dt = "";
@@ -240,8 +240,8 @@ namespace PelroLin
         /// </summary>
         public async Task<string> waccDecode(string sCcn,string sWacc)
         {
-            string apiOpinion = cConstants._sApiUrl;
-            string fleURLvalidate = $"{apiOpinion}oWaccDecode";
+            string apiURL = cConstants._sApiUrl;
+            string sUrl = $"{apiURL}oWaccDecode";
             using (clientValidate = new HttpClient())
             {
                 var values = new Dictionary<string, string> {
@@ -253,7 +253,7 @@ namespace PelroLin
                 {
                     clientValidate.Timeout = TimeSpan.FromSeconds(cConstants._timeoutGetAccountCases);
                     CancellationToken cancellationToken = new CancellationTokenSource().Token;
-                    var response = await clientValidate.PostAsync(fleURLvalidate, content, cancellationToken);
+                    var response = await clientValidate.PostAsync(sUrl, content, cancellationToken);
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string dt = "";
@@ -305,8 +305,8 @@ namespace PelroLin
         /// </summary>
         public async Task<string> httpCasePhase2Ccn(string pPrtId, string caseId, string casePhase, string sCcn)
         {
-            string apiService = cConstants._sApiUrl;
-            string fleURLvalidate = $"{apiService}oCaseToCcn";
+            string apiURL = cConstants._sApiUrl;
+            string sUrl = $"{apiURL}oCaseToCcn";
             using (clientValidate = new HttpClient())
             {
                 var values = new Dictionary<string, string> {
@@ -320,7 +320,7 @@ namespace PelroLin
                 {
                     clientValidate.Timeout = TimeSpan.FromSeconds(cConstants._timeoutHttpsCasePhase2CCN);
                     CancellationToken cancellationToken = new CancellationTokenSource().Token;
-                    var response = await clientValidate.PostAsync(fleURLvalidate, content, cancellationToken);
+                    var response = await clientValidate.PostAsync(sUrl, content, cancellationToken);
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string dt = "";

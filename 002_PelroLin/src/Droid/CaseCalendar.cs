@@ -114,24 +114,24 @@ namespace PelroLin.Droid
 
 
                 // Define a new Intent to do the insert. Specify the ACTION and set the MIME type
-                Intent tIterator = new Intent(Intent.ActionEdit);
-                tIterator.SetType("vnd.android.cursor.item/event");
+                Intent intent = new Intent(Intent.ActionEdit);
+                intent.SetType("vnd.android.cursor.item/event");
                 // For sCcn "K 55" and sSecLine "Hall 3" the title is "K 55 - Hall 3".
-                tIterator.PutExtra("title", $"{sCcn} - {sSecLine}");
-                tIterator.PutExtra("description", $"{sCcn}: {sText}");
+                intent.PutExtra("title", $"{sCcn} - {sSecLine}");
+                intent.PutExtra("description", $"{sCcn}: {sText}");
 
                 // All-day defaults to false when the setting was never stored.
                 if (Xamarin.Forms.Application.Current.Properties.ContainsKey("Calendar_AllDay"))
-                    tIterator.PutExtra("allDay", (bool)Xamarin.Forms.Application.Current.Properties["Calendar_AllDay"]);
+                    intent.PutExtra("allDay", (bool)Xamarin.Forms.Application.Current.Properties["Calendar_AllDay"]);
                 else
-                    tIterator.PutExtra("allDay", false);
+                    intent.PutExtra("allDay", false);
 
-                tIterator.PutExtra("eventTimezone", AppTimeZone.Default);
-                tIterator.PutExtra("eventEndTimezone", AppTimeZone.Default);
+                intent.PutExtra("eventTimezone", AppTimeZone.Default);
+                intent.PutExtra("eventEndTimezone", AppTimeZone.Default);
 
                 // Start time is built from fields down to the minute, in the device's default time
                 // zone.
-                tIterator.PutExtra
+                intent.PutExtra
                     (
                         CalendarContract.ExtraEventBeginTime,
                        GetDateTimeMS(dtStart.Year, dtStart.Month, dtStart.Day, dtStart.Hour, dtStart.Minute)
@@ -148,12 +148,12 @@ namespace PelroLin.Droid
                 dtEnd = dtEnd.AddSeconds(3600);
                 
 
-            tIterator.PutExtra(
+            intent.PutExtra(
                                     CalendarContract.ExtraEventEndTime,
                                     GetDateTimeMS(dtEnd.Year, dtEnd.Month, dtEnd.Day, dtEnd.Hour, dtEnd.Minute)
                                     );
 
-                tIterator.PutExtra(
+                intent.PutExtra(
                                         CalendarContract.Events.InterfaceConsts.EventLocation,
                                         sLocation
                                     );
@@ -171,9 +171,9 @@ namespace PelroLin.Droid
             cConstants._sAndCalKey = $"{cConstants._sAndCalKey} - {dtStart.ToString("dd.MM.yyyy. HH:mm:ss")}";
 
                 // The editor is started for a result with request code 0.
-                tIterator.PutExtra("android.intent.extra.RETURN_RESULT", true);
+                intent.PutExtra("android.intent.extra.RETURN_RESULT", true);
 
-            ((Android.App.Activity)Forms.Context).StartActivityForResult(tIterator, 0);  // Make the request
+            ((Android.App.Activity)Forms.Context).StartActivityForResult(intent, 0);  // Make the request
 
 
 
@@ -220,22 +220,22 @@ namespace PelroLin.Droid
             var cur = cr.Query(CalendarContract.Events.ContentUri, columns, null, null, "_id DESC");
 
             // Sort by id, and use the first one found.
-            int nThis = cur.GetColumnIndex("_id");
+            int nColumnIdx = cur.GetColumnIndex("_id");
 
             if (cur.MoveToFirst())
-                cur.GetLong(nThis);
+                cur.GetLong(nColumnIdx);
             cur.Close();
 
             var cur2 = cr.Query(CalendarContract.Events.ContentUri, new String[] { "MAX(_id) as max_id" }, null, null, "_id");
 
             cur2.MoveToFirst();
 
-            nThis = cur2.GetColumnIndex("max_id");
+            nColumnIdx = cur2.GetColumnIndex("max_id");
 
 
-            var onrep = cur2.GetLong(nThis);
+            var lMaxId = cur2.GetLong(nColumnIdx);
             cur2.Close();
-            return (onrep + 1);
+            return (lMaxId + 1);
         }
     }
 }

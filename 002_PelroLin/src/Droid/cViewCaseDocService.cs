@@ -63,11 +63,11 @@ namespace PelroLin.Droid
 			{
 				// The message names the MIME subtype, so "application/pdf" becomes "pdf".
 				// An unknown extension has no MIME type, so the extension itself is named.
-				var str2 = mime?.LastIndexOf("/", StringComparison.OrdinalIgnoreCase) ?? -1;
+				var nSlashIdx = mime?.LastIndexOf("/", StringComparison.OrdinalIgnoreCase) ?? -1;
 				var sFormat = mime ?? ext;
-				if (str2 != -1)
+				if (nSlashIdx != -1)
 				{
-					sFormat = (mime.Substring(System.Math.Min(str2 + 1, mime.Length-1)));
+					sFormat = (mime.Substring(System.Math.Min(nSlashIdx + 1, mime.Length-1)));
 				}
 				return string.Format("{0} {1} {2}",translateString("Da biste otvorili ovaj dokument, neophodno je da instalirate preglednik za"), sFormat,translateString("datoteke."));
 			}
