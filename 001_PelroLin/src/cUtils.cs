@@ -2085,10 +2085,9 @@ namespace PelroLin
 					return 0; // no data for db - probably json was error message
 				}
 
-				List<jsonSection> jsonStranka = jsons;
-				string sud = jsonStranka.Find(x => x.p.Equals("SUD", StringComparison.OrdinalIgnoreCase)).v;
-				string vrsta = jsonStranka.Find(x => x.p.Equals("CTP_NAME", StringComparison.OrdinalIgnoreCase)).v;
-				string datum_pocetka = jsonStranka.Find(x => x.p.Equals("BEGIN_DATE", StringComparison.OrdinalIgnoreCase)).v;
+				string sud = jsons.Find(x => x.p.Equals("SUD", StringComparison.OrdinalIgnoreCase)).v;
+				string vrsta = jsons.Find(x => x.p.Equals("CTP_NAME", StringComparison.OrdinalIgnoreCase)).v;
+				string datum_pocetka = jsons.Find(x => x.p.Equals("BEGIN_DATE", StringComparison.OrdinalIgnoreCase)).v;
 
 				setJsonString(sJson);
 				var lSection = getCaseSectionValues("stranke");
@@ -2114,9 +2113,7 @@ namespace PelroLin
 					strucSectionData rowItem;
 					rowItem = lSection.Find(obj => obj.id.Equals("1"));
 					string sTitle = (rowItem == null || string.IsNullOrEmpty(rowItem.title))  ? "" : rowItem.title[0].ToString().ToUpper() + rowItem.title.Substring(1).ToLower();
-					string s19 = (rowItem == null) ? "" : string.Format("{0}: {1}", sTitle, rowItem.value);
-
-					sTuzilac = s19;
+					sTuzilac = (rowItem == null) ? "" : string.Format("{0}: {1}", sTitle, rowItem.value);
 				}
 				catch (Exception)
 				{
@@ -2128,9 +2125,7 @@ namespace PelroLin
 					strucSectionData rowItem;
 					rowItem = lSection.Find(obj => obj.id.Equals("3"));
 					string sTitle = (rowItem == null || string.IsNullOrEmpty(rowItem.title))  ? "" : rowItem.title[0].ToString().ToUpper() + rowItem.title.Substring(1).ToLower();
-					string s19 = (rowItem == null) ? "" : string.Format("{0}: {1}", sTitle, rowItem.value);
-
-					sTuzeni = s19;
+					sTuzeni = (rowItem == null) ? "" : string.Format("{0}: {1}", sTitle, rowItem.value);
 				}
 				catch (Exception)
 				{

@@ -156,8 +156,7 @@ namespace PelroLin
         {
             DateTime dtNow = DateTime.Now;
             TimeSpan tsDiff = dtNow - _updateDateTimeStart;
-            double nSecDiff = 0;
-            nSecDiff = tsDiff.TotalSeconds;
+            double nSecDiff = tsDiff.TotalSeconds;
             string sStatusPart = String.Format("[{0} = 1]", _sUpdateStatus);
             // The placeholders are numbered out of order: {3} is the document count and {1} is the
             // status part.

@@ -162,8 +162,7 @@ namespace PelroLin
         async Task<int> sendUpdateStatistic(string pAction)
         {
             TimeSpan diffDateTime = DateTime.Now - _updateDateTimeStart;
-            double result = 0;
-            result = diffDateTime.TotalSeconds;
+            double result = diffDateTime.TotalSeconds;
             string sStatusPart = string.Format("[{0} = 1]", _sUpdateStatus);
             // For example, after 2.5 seconds with 12 events this gives "Sec: 2.50 # Events: 12,
             // ccn = …".

@@ -251,8 +251,7 @@ namespace PelroLin
         {
             DateTime dtNow = DateTime.Now;
             TimeSpan tsDiff = dtNow - _updateDateTimeStart;
-            double nSecDiff = 0;
-            nSecDiff = tsDiff.TotalSeconds;
+            double nSecDiff = tsDiff.TotalSeconds;
             string sStatusPart = String.Format("[{0} = 1]", _sUpdateStatus);
             string comments = String.Format("Sec: {0:#0.00} # Parties: {1}, ccn = {2}", tsDiff.TotalSeconds, _lstDataRows.Count, _ccn);
 

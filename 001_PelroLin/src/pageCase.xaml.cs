@@ -241,12 +241,12 @@ namespace PelroLin {
                     await GetPermissionsForCalendar();
                     var status = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Calendar);
                     if (status == PermissionStatus.Denied) {
-                        if (Device.RuntimePlatform == "iOS") {
+                        if (Device.RuntimePlatform == Device.iOS) {
                             await DisplayAlert(_mUtils.translateString("Pristup kalendaru"),
                                                _mUtils.translateString("Ovoj aplikaciji je zabranjen pristup kalendaru.") + "\n" +
                                                _mUtils.translateString("Postavke možete promijeniti na:\n Settings -> Privacy -> Calendars"), "OK");
                         }
-                        if (Device.RuntimePlatform == "Android") {
+                        if (Device.RuntimePlatform == Device.Android) {
                             string sLangId = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
                             string sPath = "Settings -> Apps -> PelroLin -> Permissions";
                             if (sLangId.Equals("bs", StringComparison.CurrentCultureIgnoreCase))
@@ -423,10 +423,10 @@ namespace PelroLin {
             double fontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
             string sLastUpdateDate = "";
             switch (Device.RuntimePlatform) {
-                case "iOS":
+                case Device.iOS:
                     fontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label));
                     break;
-                case "Android":
+                case Device.Android:
                     fontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label));
                     break;
             }
@@ -617,11 +617,11 @@ namespace PelroLin {
                                         sLeftImageName = "iconDocumentOsnovi.png";
                                         // Codes 1 and 2 widen the left padding to 1.5 times the
                                         // icon size. An icon size of 20 gives a padding of 30.
-                                        nLeftImageSize = (int)((double) nLeftImageSize * 1.5);
+                                        nLeftImageSize = (int)(nLeftImageSize * 1.5);
                                         break;
                                     case 2:
                                         sLeftImageName = "iconLink.png";
-                                        nLeftImageSize = (int)((double) nLeftImageSize * 1.5);
+                                        nLeftImageSize = (int)(nLeftImageSize * 1.5);
                                         break;
                                     default:
                                         break;
@@ -689,9 +689,6 @@ namespace PelroLin {
                             await _mUtils.insert2MobiErr("pageCase.insertData", string.Format("bTakeOldData = {0}, inputDate=[{1}]",bTakeOldData.ToString(), sLastUpdateDate), ex.Message);
                             sLastUpdateDate = _mUtils.translateString("nikada");
                         }
-#pragma warning disable 168
-                        string sTxt = string.Format("{0}: {1}", _mUtils.translateString("Zadnje ažuriranje"), sLastUpdateDate);
-#pragma warning restore 168
                         fsCellTxt.Spans.Add(new Span() {
                             Text = string.Format("{0}:\n ", _mUtils.translateString("Zadnje ažuriranje")),
                             FontAttributes = FontAttributes.Bold, FontSize = fontSize, FontFamily= "Roboto-Black"
@@ -857,8 +854,7 @@ namespace PelroLin {
             // The elapsed time is measured from the start of the last httpCase call, so it covers
             // the whole case download.
             TimeSpan ts = DateTime.Now - _updateDateTimeStart;
-            double timeInSecs = 0.0;
-            timeInSecs = ts.TotalSeconds;
+            double timeInSecs = ts.TotalSeconds;
             string sStatus = $"[{_sUpdateStatus} = 1]";
             string sComments = $"Sec: {ts.TotalSeconds:#0.00} # Cases: 1 # Status: {sStatus}, ccn = {_ccn}";
             string sUserName = _mUtils.getAccUsername();

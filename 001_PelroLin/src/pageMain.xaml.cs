@@ -482,7 +482,7 @@ namespace PelroLin
     
                     await DoCase(item4Update);
                     // Progress is the share of cases done, for example case 3 of 12 gives 0.25.
-                    await pb.ProgressTo((double)(iCount1 + 1) / (double)nCasesToUpdate, 10, Easing.Linear);
+                    await pb.ProgressTo((double)(iCount1 + 1) / nCasesToUpdate, 10, Easing.Linear);
                     pbText.Text = string.Format("{0} {1} / {2}" ,_mUtils.translateString( "Obrada predmeta" ),( iCount1 + 1) , nCasesToUpdate );
                     pbText.Style = LabelStyle;
                 }
@@ -609,7 +609,7 @@ namespace PelroLin
                         var response = await _client.PostAsync(api, content, ct);
                         string sResult = await response.Content.ReadAsStringAsync();
 
-                        if ((int)response.StatusCode == 200)
+                        if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
                             string sJson = _mUtils.ExtractStringBetweenTags(sResult, "json");
 
@@ -686,7 +686,7 @@ namespace PelroLin
 
         private async Task DoCase(cConstants.requestData par)
         {
-            var res = await httpCase(par);
+            await httpCase(par);
         }
 
         /// <summary>
@@ -751,7 +751,7 @@ namespace PelroLin
                     CancellationToken ct = new CancellationTokenSource().Token;
 
                     var response = await _client.PostAsync(api, content, ct);
-                    if ( (int)response.StatusCode == 200)
+                    if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string sResult = "";
                         using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())
@@ -914,7 +914,7 @@ namespace PelroLin
                     CancellationToken ct = new CancellationTokenSource().Token;
 
                     var response = await _client.PostAsync(api, content, ct);
-                    if ((int)response.StatusCode == 200)
+                    if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string sResult = "";
                         using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())
@@ -1070,7 +1070,7 @@ namespace PelroLin
                     CancellationToken ct = new CancellationTokenSource().Token;
 
                     var response = await _client.PostAsync(api, content, ct); 
-                    if( (int)response.StatusCode == 200)
+                    if(response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         string sResult = "";
                         using (System.IO.Stream stream = await response.Content.ReadAsStreamAsync())

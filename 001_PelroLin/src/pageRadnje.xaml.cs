@@ -300,9 +300,7 @@ namespace PelroLin
                 return sIn;
             }
 
-            int nIdxP2_p1 = nIdx2P + 1;
-
-            return String.Format("{0}{1}", sIn.Substring(0, nIdx1P), sIn.Substring(nIdxP2_p1)).Trim();
+            return String.Format("{0}{1}", sIn.Substring(0, nIdx1P), sIn.Substring(nIdx2P + 1)).Trim();
         }
 
         async void Handle_ItemSelected(object sender, SelectedItemChangedEventArgs e)
@@ -355,13 +353,8 @@ namespace PelroLin
     {
         public object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            string sMargin = "20";
-            double dMargin = 20d;
-
             // The margin is always 20; the bound value and parameter are ignored.
-            double.TryParse(sMargin, out dMargin);
-
-            return dMargin;
+            return 20d;
         }
         public object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
         {

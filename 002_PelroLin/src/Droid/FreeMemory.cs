@@ -14,7 +14,7 @@ namespace PelroLin.Droid
             activityManager.GetMemoryInfo(mi);
             // AvailMem is in bytes; dividing by 1048576 gives whole MiB, truncated (1572864000
             // gives 1500).
-            return (((long)mi.AvailMem) / 1048576L);
+            return mi.AvailMem / 1048576L;
         }
     }
 }

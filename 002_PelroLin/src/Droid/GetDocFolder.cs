@@ -24,7 +24,6 @@ namespace PelroLin.Droid
 		/// </summary>
 		public string getFolder4Doc()
 		{
-			var path = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath.ToString(), "myfile.txt");
 			var dir = new Java.IO.File(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads), "vstvbih");
 			dir.Mkdirs();
 

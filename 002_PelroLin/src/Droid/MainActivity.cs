@@ -142,11 +142,11 @@ namespace PelroLin.Droid
             {
                 event_id = cConstants._lAndroidCalExpectedId;
             }
-            var bFoundId = (event_id == cConstants._lAndroidCalExpectedId) ? true : false;
+            var bFoundId = event_id == cConstants._lAndroidCalExpectedId;
 
             //--new version of Android 9-10 cant retrive LastEventID via ContentResolver because its size is now to long long. Bug in implementation?
             //--As an alternative, we can search for event within the timeframe of the event
-            bFoundId = (event_id == cConstants._lAndroidCalExpectedId) ? true : false;
+            bFoundId = event_id == cConstants._lAndroidCalExpectedId;
             if (bFoundId == false)
             {
                 // Requires "_lAndroidCalDate" (a DateTime) and "_lAndroidCalCcn" (a string) to be
@@ -197,7 +197,7 @@ namespace PelroLin.Droid
                     }
 
 
-                    Xamarin.Forms.Application.Current.Properties["Calendar_AllDay"] = (allDay.Equals("1") ? true : false);
+                    Xamarin.Forms.Application.Current.Properties["Calendar_AllDay"] = allDay.Equals("1");
                     Xamarin.Forms.Application.Current.Properties["Calendar_CalendarName"] = calendarDisplayName;
 
                     var db = Xamarin.Forms.DependencyService.Get<ISQLiteDb>().GetConnection();
@@ -205,7 +205,7 @@ namespace PelroLin.Droid
                     _tblCalendar.calendar_event_id = event_id.ToString();
                     _tblCalendar.cms_event_id = cConstants._sAndCalKey;
                     // The insert is not awaited, so this method returns before the row is written.
-                    var tempInsertCalendar = db.InsertAsync(_tblCalendar).ConfigureAwait(false);
+                    db.InsertAsync(_tblCalendar).ConfigureAwait(false);
 
                     
                 }
@@ -275,8 +275,7 @@ namespace PelroLin.Droid
         {
             var myProcess = new ActivityManager.RunningAppProcessInfo();
             ActivityManager.GetMyMemoryState(myProcess);
-            var bRetVaL = myProcess.Importance != Importance.Foreground;
-            return bRetVaL;
+            return myProcess.Importance != Importance.Foreground;
         }
     }
 }

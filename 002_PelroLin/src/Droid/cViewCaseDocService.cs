@@ -42,7 +42,7 @@ namespace PelroLin.Droid
 				var resInfoList = context.PackageManager.QueryIntentActivities(intent, PackageInfoFlags.MatchDefaultOnly);
 				for (int i = 0; i < resInfoList.Count; i++)
 				{
-					var packageName = (string)resInfoList[i].ActivityInfo.PackageName;
+					var packageName = resInfoList[i].ActivityInfo.PackageName;
 					context.GrantUriPermission(packageName, uriPath, ActivityFlags.GrantReadUriPermission) ;
 				}
 			}

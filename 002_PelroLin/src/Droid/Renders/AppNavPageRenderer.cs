@@ -27,7 +27,7 @@ namespace PelroLin.Droid.Renders
         /// </summary>
         static Android.Support.V7.Widget.Toolbar GetToolbar()
         {
-            return ((Android.App.Activity)Plugin.CurrentActivity.CrossCurrentActivity.Current?.Activity as MainActivity)
+            return (Plugin.CurrentActivity.CrossCurrentActivity.Current?.Activity as MainActivity)
                     ?.FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
         }
 

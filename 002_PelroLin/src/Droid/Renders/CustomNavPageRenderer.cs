@@ -50,7 +50,6 @@ namespace PelroLin.Droid.Renders
 
         private void Toolbar_ChildViewAdded(object sender, ViewGroup.ChildViewAddedEventArgs e)
         {
-            var x = e.Child.GetType();
             // The title is a TextView or one of its subclasses (AppCompatTextView).
             if (e.Child is TextView)
             {
