@@ -66,7 +66,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -253,7 +252,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -370,7 +368,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -516,7 +513,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -603,7 +599,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -675,7 +670,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -737,7 +731,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -798,7 +791,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -878,7 +870,6 @@ namespace PelroLin
 					try
 					{
 						client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-						var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 						var response = await client.PostAsync(url, content);
 						if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -2780,7 +2771,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutHttpsDownloadDocSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 					DateTime _updateDateTimeStart = DateTime.Now;
 
 					var response = await client.PostAsync(url, content);
@@ -2843,7 +2833,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutHttpsDownloadDocSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					DateTime _updateDateTimeStart = DateTime.Now;
 
@@ -2942,7 +2931,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutHttpsVerifyAcc);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 					var response = await client.PostAsync(url, content);
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -2990,7 +2978,6 @@ namespace PelroLin
 				try
 				{
 					client.Timeout = TimeSpan.FromSeconds(_timeoutSec);
-					var cancellationToken = new System.Threading.CancellationTokenSource().Token;
 
 
 					var response = await client.PostAsync(url, content);
