@@ -71,13 +71,14 @@ namespace PelroLin.Droid
                 if (sCCN == null)
                     return;
 
-                // Stops at index 0 so the root page stays; with four pages, indexes 3, 2 and 1 are
-                // removed before the case page is pushed.
-                for (var i = App.nav.Navigation.NavigationStack.Count - 1; i > 0; i--)
+                // The new page is pushed first and then the pages between it and the root are
+                // removed; removing the page on screen would pop it and start the root page's
+                // set-up again beside the new page's.
+                App.nav.Navigation.PushAsync(new pageMain(sCCN.ToString(), true));
+                for (var i = App.nav.Navigation.NavigationStack.Count - 2; i > 0; i--)
                 {
                     App.nav.Navigation.RemovePage(App.nav.Navigation.NavigationStack[i]);
                 }
-                App.nav.Navigation.PushAsync(new pageMain(sCCN.ToString(), true));
             };
             // Handles the notification that launched the activity; taps while it is already
             // running arrive through OnNewIntent.
